@@ -120,11 +120,8 @@ namespace UnityGardeFen
 			inst.loadStoredManifest();
 			SFBackendConnector.Instance.callback = new SFBackendConnector.BackendInitCompleted( inst.backendConnectionInitalised );
 			
-			SFBackendConnector.Instance.Init( applicationId, applicationKey, inst.backendTimeout );
-			
-			// Set after the connector call, so a callback that finishes synchronously has its
-			// state overwritten by INIT_BACKEND.
 			inst.currentState = STATE.INIT_BACKEND;
+			SFBackendConnector.Instance.Init( applicationId, applicationKey, inst.backendTimeout );
 		}
 		
 		private void loadStoredManifest()
@@ -345,6 +342,17 @@ namespace UnityGardeFen
 			if( options.ContainsKey( "isAsync" ) && options["isAsync"] is bool )
 			{
 				isAsync = Convert.ToBoolean( options["isAsync"] );
+				SFBackendConnector.Instance.isAsync = isAsync;
+			}
+			
+			if( options.ContainsKey( "backendUrl" ) && options["backendUrl"] is string )
+			{
+				SFBackendConnector.Instance.backendUrl = options["backendUrl"] as string;
+			}
+			
+			if( options.ContainsKey( "analyticsUrl" ) && options["analyticsUrl"] is string )
+			{
+				SFGoogleUA.CollectUrl = options["analyticsUrl"] as string;
 			}
 			
 			if( options.ContainsKey( "skipCache" ) && options["skipCache"] is bool )
