@@ -166,4 +166,31 @@ public class GardeFenTests : IDisposable
 		Assert.Equal( "slow", ( (Hashtable)manifest["speed-slow"] )["name"] );
 		Assert.Equal( "renamed", ( (Hashtable)manifest["speed-normal"] )["name"] );
 	}
+
+	[Fact]
+	public void ExperimentWithEveryVariationDeletedGivesNull()
+	{
+		foreach( string id in speedVariations )
+			Update( id, "is_deleted", true );
+		Assert.Null( Start().initExperiment( "speed" ) );
+	}
+
+	[Fact]
+	public void WinnerTakenBackBySyncIsNoLongerReturned()
+	{
+		Start();
+		Update( "color-blue", "is_winner", false );
+		SFManager manager = Start();
+		Assert.False( manager.initExperiment( "color" ).isWinner );
+		Assert.False( manager.getExperiment( "color" ).isWinner );
+	}
+
+	[Fact]
+	public void PersistentOfflineMockGivesNullOnceTheBackendAnswers()
+	{
+		Hashtable persistent = new Hashtable{ { "isPersistentDefaultCohorts", true } };
+		Assert.Null( Start( "wrong-key", persistent ).initExperiment( "speed" ) );
+		Assert.Null( Start( options: persistent ).initExperiment( "speed" ) );
+		Assert.Empty( backend.hits );
+	}
 }

@@ -141,6 +141,7 @@ namespace UnityGardeFen
 		private void setExperimentsCache( List<SFVariation> newVariations )
 		{
 			experiments = new Dictionary<string, List<SFVariation>>();
+			winnerVariations = new Dictionary<string, SFVariation>();
 			foreach( SFVariation v in newVariations )
 			{
 				if( !experiments.ContainsKey( v.experimentName ) )
@@ -150,8 +151,6 @@ namespace UnityGardeFen
 
 				if( v.isWinner )
 				{
-					// winnerVariations is not cleared between calls, so a second sync keeps
-					// winners from the first one.
 					if( winnerVariations.ContainsKey( v.experimentName ) )
 					{
 						SFDebug.LogWarning( "[SFManager] Warning, duplicated winners for " + v.experimentName );
@@ -228,8 +227,8 @@ namespace UnityGardeFen
 
 						// inits a "blank" default variation
 						SFVariation newVariation = SFVariation.OfflineVariationMock(experimentName);
-						// The mock is saved but null is still returned; selectVariation later
-						// finds it and initExperiment keeps returning null for it.
+						// The mock is saved but null is still returned; once the backend answers,
+						// selectVariation finds it and initExperiment keeps returning null for it.
 						SaveVariation( newVariation );
 					}
 						
@@ -280,9 +279,10 @@ namespace UnityGardeFen
 			if( variation == null || (variation.isOfflineVariation && !isPersistentDefaultCohorts ) )
 			{
 				SFVariation selectedVariation = SelectVariationForExperiment( experimentName );
-				// SaveVariation dereferences the result, so a null selection throws here before
-				// the null check in initExperiment.
-				SaveVariation( selectedVariation );
+				if( selectedVariation != null )
+				{
+					SaveVariation( selectedVariation );
+				}
 				return selectedVariation;
 			}
 			
@@ -426,6 +426,7 @@ namespace UnityGardeFen
 			
 			SFVariation variation = new SFVariation(){
 					name = savedVariation["name"] as string,
+					objectId = savedVariation["objectId"] as string,
 					variationData = savedVariation["data"] as Hashtable,
 					experimentName = experimentName
 			};
