@@ -64,7 +64,7 @@ namespace UnityGardeFen
 
 		private bool isDebugMode
 		{
-			get { return isDebugMode; }
+			get { return _isDebugMode; }
 			set
 			{
 				_isDebugMode = value;
