@@ -160,8 +160,7 @@ namespace UnityGardeFen
 					SaveVariation( v );
 				}
 
-				List<SFVariation> temp = experiments[v.experimentName];
-				temp.Add( v );
+				experiments[v.experimentName].Add( v );
 			}
 		}
 
