@@ -380,8 +380,7 @@ namespace UnityGardeFen
 			// Only a boxed float is accepted; a double or int sampleRate is silently ignored.
 			if( options.ContainsKey( "sampleRate" ) && options["sampleRate"] is float )
 			{
-				double sampleRate = Convert.ToDouble( options["sampleRate"] );
-				this.sampleRate = (float)sampleRate;
+				sampleRate = Convert.ToSingle( options["sampleRate"] );
 			}
 		}
 
